@@ -77,9 +77,8 @@ namespace Telririx.ProjectInstaller
                     }
                     else if (appPool.ProcessModel.IdentityType == ProcessModelIdentityType.ApplicationPoolIdentity)
                     {
-                        // The pool's own virtual account is reported under this fixed name, not as
-                        // the pool-specific account.
-                        username = "NT AUTHORITY\\ANONYMOUS LOGON";
+                        // The pool runs as its own virtual account, IIS APPPOOL\<pool name>.
+                        username = "IIS APPPOOL\\" + appPool.Name;
                         if (iisCallbacks != null)
                             iisCallbacks.LogMessage(String.Format(
                             "\nGetAppPoolUsernamePassword: targetAppPool({0}) special username={1}",
