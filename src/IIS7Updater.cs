@@ -149,16 +149,16 @@ namespace Telririx.ProjectInstaller
                         // The application and vdir names are passed without a leading slash, and
                         // "/" is added here. Passing an empty name selects the root application or
                         // root directory.
-                        Microsoft.Web.Administration.Application application0 =
+                        Microsoft.Web.Administration.Application targetApplication =
                             site.Applications["/" + application];
-                        if (application0 != null)
+                        if (targetApplication != null)
                         {
                             if (iisCallbacks != null)
                                 iisCallbacks.LogMessage(String.Format(
                                 "\nGetVDirPhysicalPath found application({3}) for targetSite({0}) siteIndex({1}) site({2})",
                                 targetSite, siteIndex, site.Name, application));
                             VirtualDirectory vir_dir =
-                                application0.VirtualDirectories["/" + vdir];
+                                targetApplication.VirtualDirectories["/" + vdir];
                             if (vir_dir != null)
                             {
                                 sourceDir = vir_dir.PhysicalPath;
@@ -213,22 +213,22 @@ namespace Telririx.ProjectInstaller
                             "\nSetVDirPhysicalPath found site for targetSite({0}) siteIndex({1}) site({2})",
                             targetSite, siteIndex, site.Name));
 
-                        Microsoft.Web.Administration.Application application0 =
+                        Microsoft.Web.Administration.Application targetApplication =
                             site.Applications["/" + application];
-                        if (application0 != null)
+                        if (targetApplication != null)
                         {
                             if (iisCallbacks != null)
                                 iisCallbacks.LogMessage(String.Format(
                                 "\nSetVDirPhysicalPath found application({3}) for targetSite({0}) siteIndex({1}) site({2})",
                                 targetSite, siteIndex, site.Name, application));
                             VirtualDirectory vir_dir =
-                                application0.VirtualDirectories["/" + vdir];
+                                targetApplication.VirtualDirectories["/" + vdir];
 
                             // A missing virtual directory is created with the given path rather
                             // than treated as an error.
                             if (vir_dir == null)
                             {
-                                vir_dir = application0.VirtualDirectories.Add(
+                                vir_dir = targetApplication.VirtualDirectories.Add(
                                     "/" + vdir, physicalPath);
 
                                 if (iisCallbacks != null)
@@ -607,9 +607,9 @@ namespace Telririx.ProjectInstaller
                             "\nSetAppDefaultDocument for targetSite({0}) siteIndex({1}) found site ({2})",
                             targetSite, siteIndex, site.Name));
 
-                        Microsoft.Web.Administration.Application application0 =
+                        Microsoft.Web.Administration.Application targetApplication =
                             site.Applications["/" + application];
-                        if (application0 != null)
+                        if (targetApplication != null)
                         {
                             if (iisCallbacks != null)
                                 iisCallbacks.LogMessage(String.Format(
@@ -618,7 +618,7 @@ namespace Telririx.ProjectInstaller
 
                             // The section is taken from the application's own configuration, so
                             // the change applies at application level and not to the whole site.
-                            Configuration aConfiguration = application0.GetWebConfiguration();
+                            Configuration aConfiguration = targetApplication.GetWebConfiguration();
                             ConfigurationElement aDefaultDocumentElement =
                                 aConfiguration.GetSection("system.webServer/defaultDocument");
 
