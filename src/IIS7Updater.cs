@@ -425,8 +425,8 @@ namespace Telririx.ProjectInstaller
                 {
                     if (site.Id == siteIndex)
                     {
-                        Microsoft.Web.Administration.Application NewApp = site.Applications[vdir];
-                        if (NewApp != null)
+                        Microsoft.Web.Administration.Application OldApp = site.Applications[vdir];
+                        if (OldApp != null)
                         {
                             String DirectoryName = null;
                             // The folder is renamed back only when the add side would have renamed
@@ -435,7 +435,7 @@ namespace Telririx.ProjectInstaller
                             if (forcePhysicalPathToAppName && !physicalPath.EndsWith("\\" + application))
                             {
                                 // for << each vdir >>
-                                foreach (VirtualDirectory dir in NewApp.VirtualDirectories)
+                                foreach (VirtualDirectory dir in OldApp.VirtualDirectories)
                                 {
                                     if (dir.Path == "/")
                                     {
@@ -457,7 +457,7 @@ namespace Telririx.ProjectInstaller
                             }
                             // Removal and commit come before the retry, so the retry runs once the
                             // configuration no longer maps the application to the folder.
-                            site.Applications.Remove(NewApp);
+                            site.Applications.Remove(OldApp);
                             serverManager.CommitChanges();
 
                             if (DirectoryName != null)
