@@ -630,9 +630,9 @@ namespace Telririx.ProjectInstaller
                             aFilesCollection.Clear();
 
                             // Set first default document to defaultDocument
-                            ConfigurationElement anIndexHtmlElement = aFilesCollection.CreateElement();
-                            anIndexHtmlElement["value"] = defaultDocument;
-                            aFilesCollection.Add(anIndexHtmlElement);
+                            ConfigurationElement aFileElement = aFilesCollection.CreateElement();
+                            aFileElement["value"] = defaultDocument;
+                            aFilesCollection.Add(aFileElement);
 
                             if (iisCallbacks != null)
                                 iisCallbacks.LogMessage(String.Format(
